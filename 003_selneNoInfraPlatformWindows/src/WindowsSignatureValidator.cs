@@ -16,8 +16,8 @@ namespace selneNo.Infra.Platform.Windows;
 public class WindowsSignatureValidator : ISignatureValidator
 {
     /// <summary>
-    /// Checks the Authenticode signature without UI and without revocation checks, so a revoked
-    /// certificate can still pass.
+    /// Checks the Authenticode signature without UI, with revocation checks on the whole chain, so
+    /// a revoked certificate does not pass.
     /// </summary>
     public bool IsDigitallySigned(string filePath, out string errorMessage)
     {
@@ -36,7 +36,7 @@ public class WindowsSignatureValidator : ISignatureValidator
             pPolicyCallbackData = IntPtr.Zero,
             pSIPCallbackData = IntPtr.Zero,
             dwUIChoice = WTD_UI.WTD_UI_NONE, // No UI
-            fdwRevocationChecks = WTD_REVOKE.WTD_REVOKE_NONE, // No revocation check
+            fdwRevocationChecks = WTD_REVOKE.WTD_REVOKE_WHOLECHAIN, // Revocation check on the whole chain
             dwStateAction = WTD_STATEACTION.WTD_STATEACTION_VERIFY, // Perform check
             hWVTStateData = IntPtr.Zero,
             dwUIContext = 0,
@@ -110,6 +110,7 @@ public class WindowsSignatureValidator : ISignatureValidator
         pWtd = wtd.MarshalToPtr(Marshal.AllocHGlobal, out _);
         WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION_GENERIC_VERIFY_V2, pWtd);
         Marshal.FreeHGlobal(pWtd);
+        file.pcwszFilePath.Free();
 
         return signatureOk;
     }

@@ -21,6 +21,7 @@ public static class WinTrust
     public enum WTD_REVOKE : uint
     {
         WTD_REVOKE_NONE = 0,
+        WTD_REVOKE_WHOLECHAIN = 1,
     }
 
     public enum WTD_STATEACTION : uint

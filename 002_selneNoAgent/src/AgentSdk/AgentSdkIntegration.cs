@@ -265,8 +265,9 @@ public class AgentSdkIntegration
                 return;
             }
 
-            // Blocks the SDK callback until the installer exits. No success status is reported
-            // here.
+            // Reads the redirected output to its end, so the installer never blocks on a full pipe,
+            // then blocks the SDK callback until it exits. No success status is reported here.
+            pro.StandardOutput.ReadToEnd();
             pro.WaitForExit();
             pro.Close();
         }
