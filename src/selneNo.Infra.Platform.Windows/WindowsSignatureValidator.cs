@@ -43,7 +43,7 @@ public class WindowsSignatureValidator : ISignatureValidator
             pFile = file  // Set file
         };
 
-        // Marhsal data to block of unmanaged memory
+        // Marshal data to block of unmanaged memory
         IntPtr pWtd = wtd.MarshalToPtr(Marshal.AllocHGlobal, out _);
 
         // Perform the check
@@ -66,16 +66,16 @@ public class WindowsSignatureValidator : ISignatureValidator
 
             signatureOk = true;
         }
-        else if (lError.ToHRESULT() == unchecked((int)0x80096010))
+        else if (lError.ToHRESULT() == HRESULT.TRUST_E_BAD_DIGEST)
         {
             errorMessage = "The signature is present, but invalid.";
         }
-        else if (lError.ToHRESULT() == unchecked((int)0x800B0100))
+        else if (lError.ToHRESULT() == HRESULT.TRUST_E_NOSIGNATURE)
         {
             var hr = Marshal.GetLastPInvokeError();
             // Only reports "not signed" when the last error names a missing signature, an unknown
             // subject form or an unknown provider; any other value gets the generic message.
-            if (hr == unchecked((int)0x800B0100) || hr == unchecked((int)0x800B0003) || hr == unchecked((int)0x800B0001))
+            if (hr == HRESULT.TRUST_E_NOSIGNATURE || hr == HRESULT.TRUST_E_SUBJECT_FORM_UNKNOWN || hr == HRESULT.TRUST_E_PROVIDER_UNKNOWN)
             {
                 errorMessage = "The file is not signed.";
             }
@@ -84,15 +84,15 @@ public class WindowsSignatureValidator : ISignatureValidator
                 errorMessage = "TRUST_E_NOSIGNATURE - An unknown error occurred trying to verify the signature of the file.";
             }
         }
-        else if (lError.ToHRESULT() == unchecked((int)0x800B0111))
+        else if (lError.ToHRESULT() == HRESULT.TRUST_E_EXPLICIT_DISTRUST)
         {
             errorMessage = "The signature is present, but specifically disallowed.";
         }
-        else if (lError.ToHRESULT() == unchecked((int)0x800B0004))
+        else if (lError.ToHRESULT() == HRESULT.TRUST_E_SUBJECT_NOT_TRUSTED)
         {
             errorMessage = "The signature is present, but not trusted.";
         }
-        else if (lError.ToHRESULT() == unchecked((int)0x80092026))
+        else if (lError.ToHRESULT() == HRESULT.CRYPT_E_SECURITY_SETTINGS)
         {
             errorMessage = "CRYPT_E_SECURITY_SETTINGS - The hash representing the subject or the publisher wasn't explicitly trusted by the admin and admin policy has disabled user trust. No signature, publisher or timestamp errors.";
         }
