@@ -29,7 +29,7 @@ public static class SettingsExtensions
     {
         // Finds every concrete class in the settings assembly that implements IOptionsPosition. An
         // empty list is not treated as an error; only a null assembly is.
-        var interfaces =
+        var settingsTypes =
             Assembly.GetAssembly(typeof(IOptionsPosition))
                 ?.GetTypes()
                 .Where(type =>
@@ -38,22 +38,22 @@ public static class SettingsExtensions
                 )
                 .ToList();
 
-        if (interfaces == null)
+        if (settingsTypes == null)
             throw new InvalidOperationException("No settings found.");
 
-        foreach (var i in interfaces)
+        foreach (var settingsType in settingsTypes)
         {
             // GetRawConstantValue works only on a const field, so each settings class must declare
             // a public const string Position naming its configuration section.
             var position =
-                (i.GetField("Position")?.GetRawConstantValue() as string)
+                (settingsType.GetField("Position")?.GetRawConstantValue() as string)
                 ?? throw new InvalidOperationException(
-                    $"Type {i.FullName} does not have a public const Position property."
+                    $"Type {settingsType.FullName} does not have a public const Position property."
                 );
 
             // Because obj is dynamic, LoadOptions<T> is bound at run time with T set to the actual
             // settings type. Each settings class therefore needs a parameterless constructor.
-            dynamic obj = Activator.CreateInstance(i);
+            dynamic obj = Activator.CreateInstance(settingsType);
             SettingsExtensions.LoadOptions(services, config, position, obj);
         }
     }
