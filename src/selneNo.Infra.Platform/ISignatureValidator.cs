@@ -34,11 +34,9 @@ public interface ISignatureValidator
         {
             var certInfo = new X509Certificate2(X509Certificate.CreateFromSignedFile(filePath));
 
-            var issuer = certInfo.Subject;
-            var thumbprint = certInfo.Thumbprint;
             // The comparison key joins subject and thumbprint with a pipe, for example
             // "CN=Example|AB12...". The expected key must use the same order and separator.
-            var currentCertificateKey = $"{issuer}|{thumbprint}";
+            var currentCertificateKey = $"{certInfo.Subject}|{certInfo.Thumbprint}";
             errorMessage = string.Empty;
             // Ordinal, case-sensitive comparison, so a thumbprint given in lower case will not
             // match.
