@@ -65,7 +65,7 @@ public class AgentSdkIntegration
     /// Throws on failure so that Result.Run in the retry wrapper turns the exception into a failed
     /// result.
     /// </summary>
-    public void InitializeSdKs()
+    public void InitializeSdks()
     {
         var agentSDK = InitializeAgentSdk();
         if (agentSDK.IsFailure)
@@ -112,7 +112,7 @@ public class AgentSdkIntegration
             )
             .WithPolicyKey("AgentSDKRetryPolicy");
 
-        return agentSdkPolicy.Execute(() => Result.Run(InitializeSdKs));
+        return agentSdkPolicy.Execute(() => Result.Run(InitializeSdks));
     }
 
     #endregion
@@ -204,15 +204,11 @@ public class AgentSdkIntegration
             // Deletes the packages folder and creates it again so that files left from an earlier
             // update cannot be picked up as the installer.
             if (Directory.Exists(packageDirectoryPath))
-            {
-                var packageDirectory = new DirectoryInfo(packageDirectoryPath);
-                packageDirectory.Delete(true);
-            }
+                new DirectoryInfo(packageDirectoryPath).Delete(true);
             Directory.CreateDirectory(packageDirectoryPath);
 
             ZipHelper.ExtractZipSafely(filePath, packageDirectoryPath);
-            var directory = new DirectoryInfo(packageDirectoryPath);
-            var files = directory.GetFiles("*.exe", SearchOption.AllDirectories);
+            var files = new DirectoryInfo(packageDirectoryPath).GetFiles("*.exe", SearchOption.AllDirectories);
             if (files.Length == 0)
             {
                 _logger.LogError("No download file found. Aborting...");
@@ -226,10 +222,10 @@ public class AgentSdkIntegration
 
             // Only the first .exe found in the search order is checked and run; any others are
             // ignored.
-            string pythonInstallerPath = files[0].FullName;
+            string installerPath = files[0].FullName;
             // The installer is started only after both the signature check and the certificate
             // check pass.
-            if (!VerifyInstallerSignature(pythonInstallerPath))
+            if (!VerifyInstallerSignature(installerPath))
             {
                 _logger.LogError("Package signature validation failed.");
                 AgentSDK.LiveUpdate.NotifyUpdateStatus(
@@ -243,7 +239,7 @@ public class AgentSdkIntegration
             var pro = Process.Start(
                 new ProcessStartInfo
                 {
-                    FileName = pythonInstallerPath,
+                    FileName = installerPath,
                     RedirectStandardOutput = true,
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden,
@@ -292,11 +288,7 @@ public class AgentSdkIntegration
     private bool VerifyInstallerSignature(string filePath)
     {
         // Verify digital signature
-        var digitalSignatureResult = _signatureValidator.IsDigitallySigned(
-            filePath,
-            out var digitalSignatureMessage
-        );
-        if (!digitalSignatureResult)
+        if (!_signatureValidator.IsDigitallySigned(filePath, out var digitalSignatureMessage))
         {
             _logger.LogError(
                 "Digital Signature error: {Error}",
@@ -305,12 +297,7 @@ public class AgentSdkIntegration
             return false;
         }
         // Verify certificate key
-        var certificateKeyResult = _signatureValidator.IsCertificateKeyEqual(
-            filePath,
-            CertificateKey,
-            out var certificateKeyMessage
-        );
-        if (!certificateKeyResult)
+        if (!_signatureValidator.IsCertificateKeyEqual(filePath, CertificateKey, out var certificateKeyMessage))
         {
             _logger.LogError(
                 "Certificate key error: {Error} - ",
